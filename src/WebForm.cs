@@ -129,6 +129,83 @@ namespace Sydelio.Desktop
         }
     }
 
+    /// <summary>The app's own switches, kept in DataDir\settings.txt beside window.txt, one
+    /// name=true|false a line.</summary>
+    internal static class Settings
+    {
+        private static string File { get { return Path.Combine(Program.DataDir, "settings.txt"); } }
+
+        /// <summary>A missing or unreadable file, or a name not in it, gives the fallback.</summary>
+        public static bool Get(string name, bool fallback)
+        {
+            try
+            {
+                foreach (string line in System.IO.File.ReadAllLines(File))
+                {
+                    bool v;
+                    if (line.StartsWith(name + "=", StringComparison.Ordinal) && bool.TryParse(line.Substring(name.Length + 1), out v)) return v;
+                }
+            }
+            catch { }
+            return fallback;
+        }
+
+        /// <summary>Rewrites the file with the name's new value; the other lines stay.</summary>
+        public static void Set(string name, bool value)
+        {
+            var lines = new List<string>();
+            try
+            {
+                foreach (string line in System.IO.File.ReadAllLines(File))
+                    if (!line.StartsWith(name + "=", StringComparison.Ordinal)) lines.Add(line);
+            }
+            catch { }
+            lines.Add(name + "=" + (value ? "true" : "false"));
+            try
+            {
+                Directory.CreateDirectory(Program.DataDir);
+                System.IO.File.WriteAllLines(File, lines);
+            }
+            catch { }
+        }
+    }
+
+    /// <summary>Context menus in the app's dark colours, for the main and tray menus.</summary>
+    internal static class DarkMenu
+    {
+        public static ContextMenuStrip Make()
+        {
+            return new ContextMenuStrip
+            {
+                Renderer = new ToolStripProfessionalRenderer(new Colors()),
+                BackColor = Color.FromArgb(7, 8, 11),
+                ForeColor = Color.FromArgb(245, 245, 247)
+            };
+        }
+
+        private class Colors : ProfessionalColorTable
+        {
+            private static readonly Color Ink = Color.FromArgb(7, 8, 11);
+            private static readonly Color Lit = Color.FromArgb(38, 40, 48);
+            private static readonly Color Line = Color.FromArgb(26, 28, 34);
+            // The check glyph is dark, so it sits on the app's lime to be seen.
+            private static readonly Color Lime = Color.FromArgb(184, 245, 0);
+
+            public override Color ToolStripDropDownBackground { get { return Ink; } }
+            public override Color ImageMarginGradientBegin { get { return Ink; } }
+            public override Color ImageMarginGradientMiddle { get { return Ink; } }
+            public override Color ImageMarginGradientEnd { get { return Ink; } }
+            public override Color MenuBorder { get { return Line; } }
+            public override Color MenuItemBorder { get { return Lit; } }
+            public override Color MenuItemSelected { get { return Lit; } }
+            public override Color SeparatorDark { get { return Line; } }
+            public override Color SeparatorLight { get { return Ink; } }
+            public override Color CheckBackground { get { return Lime; } }
+            public override Color CheckSelectedBackground { get { return Lime; } }
+            public override Color CheckPressedBackground { get { return Lime; } }
+        }
+    }
+
     /// <summary>Installs into %LocalAppData%\Programs\Sydelio — no Admin rights needed.</summary>
     internal static class Installer
     {
@@ -298,8 +375,269 @@ namespace Sydelio.Desktop
         }
     }
 
+    /// <summary>The Windows shell: the taskbar's id and jump list, shortcuts, and starting with
+    /// Windows.</summary>
+    internal static class Shell
+    {
+        // One id for every copy, so the taskbar keeps the window and the jump list together.
+        private const string AppId = "Sydelio.Desktop";
+        private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
+
+        [DllImport("shell32.dll")]
+        private static extern int SetCurrentProcessExplicitAppUserModelID([MarshalAs(UnmanagedType.LPWStr)] string id);
+
+        public static void Identify()
+        {
+            try { SetCurrentProcessExplicitAppUserModelID(AppId); }
+            catch { }
+        }
+
+        /// <summary>The jump list's tasks: the tray menu's destinations, as sydelio: links.</summary>
+        public static void JumpList(string exe)
+        {
+            try
+            {
+                var list = (ICustomDestinationList)Create("77f10cf0-3db5-4966-b520-b7c54fd35ed6");
+                var tasks = (IObjectCollection)Create("2d3468c1-36a7-43b6-ac24-d3f02fd9607a");
+                list.SetAppID(AppId);
+                uint slots;
+                Guid array = typeof(IObjectArray).GUID;
+                list.BeginList(out slots, ref array);
+                foreach (var t in new[] { new[] { "Log a trade", "sydelio://open/?go=log" }, new[] { "Analyze a chart", "sydelio://open/?go=analyze" },
+                                          new[] { "Markets", "sydelio://markets" }, new[] { "News", "sydelio://news" } })
+                {
+                    var link = MakeLink(exe, "\"" + t[1] + "\"", Path.GetDirectoryName(exe), t[0]);
+                    // Tasks show the link's title, which only the property store holds.
+                    var key = new PropertyKey { fmtid = new Guid("F29F85E0-4FF9-1068-AB91-08002B27B3D9"), pid = 2 };
+                    var title = new PropVariant { vt = 31 /* VT_LPWSTR */, p = Marshal.StringToCoTaskMemUni(t[0]) };
+                    try
+                    {
+                        var store = (IPropertyStore)link;
+                        store.SetValue(ref key, ref title);
+                        store.Commit();
+                    }
+                    finally { Marshal.FreeCoTaskMem(title.p); }
+                    tasks.AddObject(link);
+                }
+                list.AddUserTasks((IObjectArray)tasks);
+                list.CommitList();
+            }
+            catch { }
+        }
+
+        /// <summary>Writes a .lnk; null leaves that part out. Errors reach the caller.</summary>
+        public static void Link(string lnk, string target, string arguments, string workingFolder, string description)
+        {
+            ((System.Runtime.InteropServices.ComTypes.IPersistFile)MakeLink(target, arguments, workingFolder, description)).Save(lnk, true);
+        }
+
+        private static IShellLinkW MakeLink(string target, string arguments, string workingFolder, string description)
+        {
+            var link = (IShellLinkW)Create("00021401-0000-0000-C000-000000000046");
+            link.SetPath(target);
+            if (arguments != null) link.SetArguments(arguments);
+            if (workingFolder != null) link.SetWorkingDirectory(workingFolder);
+            if (description != null) link.SetDescription(description);
+            link.SetIconLocation(target, 0);
+            return link;
+        }
+
+        [DllImport("ole32.dll")]
+        private static extern int CoCreateInstance(ref Guid clsid, IntPtr outer, int context, ref Guid iid,
+            [MarshalAs(UnmanagedType.IUnknown)] out object instance);
+
+        /// <summary>A shell object, made through ole32 so that where COM is missing the call
+        /// throws like any other Windows call.</summary>
+        private static object Create(string clsid)
+        {
+            Guid c = new Guid(clsid), unknown = new Guid("00000000-0000-0000-C000-000000000046");
+            object o;
+            Marshal.ThrowExceptionForHR(CoCreateInstance(ref c, IntPtr.Zero, 1 /* CLSCTX_INPROC_SERVER */, ref unknown, out o));
+            return o;
+        }
+
+        /// <summary>The "Sydelio" value under HKCU's Run key, which starts us with --background.</summary>
+        public static bool StartsWithWindows
+        {
+            get
+            {
+                try { using (var k = Registry.CurrentUser.OpenSubKey(RunKey)) return k != null && k.GetValue("Sydelio") != null; }
+                catch { return false; }
+            }
+            set
+            {
+                try
+                {
+                    using (var k = Registry.CurrentUser.CreateSubKey(RunKey))
+                    {
+                        if (value) k.SetValue("Sydelio", "\"" + Program.ExePath + "\" --background");
+                        else k.DeleteValue("Sydelio", false);
+                    }
+                }
+                catch { }
+            }
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct PropertyKey { public Guid fmtid; public uint pid; }
+
+        // A PROPVARIANT holding one pointer: 16 bytes on 32-bit, 24 on 64-bit.
+        [StructLayout(LayoutKind.Sequential)]
+        private struct PropVariant { public ushort vt, r1, r2, r3; public IntPtr p, p2; }
+
+        [ComImport, Guid("000214F9-0000-0000-C000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+        private interface IShellLinkW
+        {
+            void GetPath(StringBuilder file, int max, IntPtr data, uint flags);
+            void GetIDList(out IntPtr pidl);
+            void SetIDList(IntPtr pidl);
+            void GetDescription(StringBuilder name, int max);
+            void SetDescription([MarshalAs(UnmanagedType.LPWStr)] string name);
+            void GetWorkingDirectory(StringBuilder dir, int max);
+            void SetWorkingDirectory([MarshalAs(UnmanagedType.LPWStr)] string dir);
+            void GetArguments(StringBuilder args, int max);
+            void SetArguments([MarshalAs(UnmanagedType.LPWStr)] string args);
+            void GetHotkey(out short hotkey);
+            void SetHotkey(short hotkey);
+            void GetShowCmd(out int show);
+            void SetShowCmd(int show);
+            void GetIconLocation(StringBuilder path, int max, out int icon);
+            void SetIconLocation([MarshalAs(UnmanagedType.LPWStr)] string path, int icon);
+            void SetRelativePath([MarshalAs(UnmanagedType.LPWStr)] string path, uint reserved);
+            void Resolve(IntPtr hwnd, uint flags);
+            void SetPath([MarshalAs(UnmanagedType.LPWStr)] string file);
+        }
+
+        [ComImport, Guid("886d8eeb-8cf2-4446-8d02-cdba1dbdcf99"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+        private interface IPropertyStore
+        {
+            void GetCount(out uint count);
+            void GetAt(uint index, out PropertyKey key);
+            void GetValue(ref PropertyKey key, out PropVariant value);
+            void SetValue(ref PropertyKey key, ref PropVariant value);
+            void Commit();
+        }
+
+        [ComImport, Guid("92CA9DCD-5622-4bba-A805-5E9F541BD8C9"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+        private interface IObjectArray
+        {
+            void GetCount(out uint count);
+            void GetAt(uint index, ref Guid iid, [MarshalAs(UnmanagedType.Interface)] out object item);
+        }
+
+        [ComImport, Guid("5632b1a4-e38a-400a-928a-d4cd63230295"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+        private interface IObjectCollection
+        {
+            // IObjectArray's two come first.
+            void GetCount(out uint count);
+            void GetAt(uint index, ref Guid iid, [MarshalAs(UnmanagedType.Interface)] out object item);
+            void AddObject([MarshalAs(UnmanagedType.Interface)] object item);
+            void AddFromArray(IObjectArray items);
+            void RemoveObjectAt(uint index);
+            void Clear();
+        }
+
+        [ComImport, Guid("6332debf-87b5-4670-90c0-5e57b408a49e"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+        private interface ICustomDestinationList
+        {
+            void SetAppID([MarshalAs(UnmanagedType.LPWStr)] string id);
+            [return: MarshalAs(UnmanagedType.Interface)]
+            object BeginList(out uint minSlots, ref Guid iid);
+            void AppendCategory([MarshalAs(UnmanagedType.LPWStr)] string category, IObjectArray items);
+            void AppendKnownCategory(int category);
+            void AddUserTasks(IObjectArray items);
+            void CommitList();
+            [return: MarshalAs(UnmanagedType.Interface)]
+            object GetRemovedDestinations(ref Guid iid);
+            void DeleteList([MarshalAs(UnmanagedType.LPWStr)] string id);
+            void AbortList();
+        }
+    }
+
+    /// <summary>Finds, fetches and starts a newer Sydelio.exe, which installs itself.</summary>
+    internal static class Updater
+    {
+        private static System.Windows.Forms.Timer timer;
+        private static bool checking;
+        /// <summary>The newest version a check has asked about in this run; a quiet check asks
+        /// once per version.</summary>
+        private static Version offered;
+
+        /// <summary>Deletes what an earlier update left; a file still held stays for next time.</summary>
+        public static void Tidy()
+        {
+            try { Directory.Delete(Path.Combine(Program.DataDir, "update"), true); } catch { }
+            try { System.IO.File.Delete(Path.Combine(Program.InstallDir, "Sydelio.old.exe")); } catch { }
+        }
+
+        /// <summary>A quiet check a minute after start, then every six hours.</summary>
+        public static void Start(AppForm form)
+        {
+            if (timer != null) return;
+            timer = new System.Windows.Forms.Timer { Interval = 60 * 1000 };
+            timer.Tick += (s, e) => { timer.Interval = 6 * 60 * 60 * 1000; CheckNow(form, false); };
+            timer.Start();
+        }
+
+        /// <summary>Reads desktop/latest.txt from the app's origin: the newest version on the first
+        /// line, the new exe's address (absolute, or relative to the file) on the second.</summary>
+        public static async void CheckNow(AppForm form, bool asked)
+        {
+            if (checking) return;
+            checking = true;
+            try
+            {
+                var list = new Uri(Program.AppUri.GetLeftPart(UriPartial.Authority) + "/desktop/latest.txt");
+                using (var http = new HttpClient())
+                {
+                    string[] lines = (await http.GetStringAsync(list)).Split('\n');
+                    var latest = new Version(lines[0].Trim());
+                    var exe = new Uri(list, lines[1].Trim());
+                    if (latest <= new Version(Program.Version))
+                    {
+                        if (asked) MessageBox.Show(form, "Sydelio " + Program.Version + " is up to date.", "Sydelio",
+                            MessageBoxButtons.OK, MessageBoxIcon.Information);
+                        return;
+                    }
+                    if (!asked && latest == offered) return;
+                    offered = latest;
+                    if (MessageBox.Show(form, "Sydelio " + latest + " is out (you have " + Program.Version + "). Install it now?",
+                            "Sydelio", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+
+                    // The new copy installs itself through Program.Main's first-run path.
+                    string dir = Path.Combine(Program.DataDir, "update");
+                    Directory.CreateDirectory(dir);
+                    string file = Path.Combine(dir, "Sydelio.exe");
+                    System.IO.File.WriteAllBytes(file, await http.GetByteArrayAsync(exe));
+                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(file) { UseShellExecute = false, WorkingDirectory = dir });
+                }
+            }
+            catch (Exception ex)
+            {
+                if (asked) MessageBox.Show(form, "Sydelio couldn't check for updates (" + ex.Message + ").", "Sydelio",
+                    MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
+            finally { checking = false; }
+        }
+    }
+
     internal static class Native
     {
+        // Window messages and hit-test answers AppForm and TitleBar work with.
+        public const int WM_NCCALCSIZE = 0x0083;
+        public const int WM_NCHITTEST = 0x0084;
+        public const int WM_NCMOUSEMOVE = 0x00A0;
+        public const int WM_NCLBUTTONDOWN = 0x00A1;
+        public const int WM_NCLBUTTONUP = 0x00A2;
+        public const int WM_NCMOUSELEAVE = 0x02A2;
+        public const int HTTRANSPARENT = -1;
+        public const int HTCLIENT = 1;
+        public const int HTCAPTION = 2;
+        public const int HTMAXBUTTON = 9;
+        public const int HTTOP = 12;
+        public const int HTTOPLEFT = 13;
+        public const int HTTOPRIGHT = 14;
+
         [DllImport("dwmapi.dll")]
         private static extern int DwmSetWindowAttribute(IntPtr hwnd, int attr, ref int value, int size);
 
