@@ -8,6 +8,9 @@ using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 
+// One window world at a time: Mono's WinForms is not for several UI threads at once.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Sydelio.Tests
 {
     // What every test stands on: SYDELIO_DATA in a temporary folder, and stubs/app served on
@@ -51,6 +54,13 @@ namespace Sydelio.Tests
             server = Process.Start(new ProcessStartInfo("python3", "-m http.server --bind 127.0.0.1 --directory " + App + " " + Port)
             { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true });
             Until(() => { try { using (var c = new TcpClient("127.0.0.1", Port)) return true; } catch { return false; } });
+        }
+
+        /// <summary>Ends the copies of Sydelio started from <paramref name="exe"/>.</summary>
+        public static void Stop(string exe)
+        {
+            Thread.Sleep(2000);
+            Process.Start(new ProcessStartInfo("pkill", "-f " + exe) { UseShellExecute = false }).WaitForExit();
         }
 
         static int FreePort()
