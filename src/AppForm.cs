@@ -129,6 +129,7 @@ namespace Sydelio.Desktop
                 // Forcing false keeps the window hidden only for this first call; once the handle
                 // exists, later Show calls pass through unchanged.
                 value = false;
+                hidden = this;
                 BeginInvoke(new Action(async () => await Start()));
             }
             base.SetVisibleCore(value);
@@ -496,7 +497,10 @@ namespace Sydelio.Desktop
 
         // ---- one of us ---------------------------------------------------
 
-        public static AppForm Main => Application.OpenForms.Count > 0 ? Application.OpenForms[0] as AppForm : null;
+        // A form joins OpenForms when it is first shown, so a background start is found through
+        // hidden until then.
+        static AppForm hidden;
+        public static AppForm Main => Application.OpenForms.Count > 0 ? Application.OpenForms[0] as AppForm : hidden;
 
         /// <summary>
         /// Host and port both have to match, so the same host on a different port does not count as

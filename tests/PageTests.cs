@@ -73,7 +73,7 @@ namespace Sydelio.Tests
         }
 
         [Fact]
-        public void OfflinePageRetriesTheApp()
+        public void OfflinePageRetriesAndOnlySydelioPagesAreTrusted()
         {
             Stage.Serve(false);
             try
@@ -81,21 +81,7 @@ namespace Sydelio.Tests
                 var f = Open(title: "Sydelio");
                 Stage.Until(() => Core(f).DocumentTitle == "SYDELIO");
                 Assert.Equal("about:blank", Core(f).Source);
-                Stage.Serve(true);
-                Page("post {\"t\":\"retry\"}");
-                Stage.Until(() => f.Text == "Sydelio · Scan");
-            }
-            finally { Stage.Serve(true); }
-        }
-
-        [Fact]
-        public void OnlySydelioPagesAreHeardAndTrusted()
-        {
-            Stage.Serve(false);
-            try
-            {
-                var f = Open(title: "Sydelio");
-                Stage.Until(() => Core(f).DocumentTitle == "SYDELIO");
+                // The offline page is no Sydelio page: it is heard only asking to retry.
                 Page("post {\"t\":\"open\",\"url\":\"https://sydelio.net/x\"}");
                 Assert.Empty(Application.OpenForms.OfType<PageForm>());
                 Assert.Equal("permission notifications Default", Page("ask notifications"));
@@ -106,7 +92,7 @@ namespace Sydelio.Tests
                 Assert.Equal("permission clipboard Allow", Page("ask clipboard"));
                 Page("post {\"t\":\"open\",\"url\":\"https://sydelio.net/x\"}");
                 Assert.Single(Application.OpenForms.OfType<PageForm>());
-                Assert.Contains("up to date", Answer(DialogResult.OK, () => Page("post {\"t\":\"update\"}")));
+                Assert.StartsWith("Sydelio ", Answer(DialogResult.No, () => Page("post {\"t\":\"update\"}")));
             }
             finally { Stage.Serve(true); }
         }
@@ -116,6 +102,8 @@ namespace Sydelio.Tests
         {
             var f = Open();
             var latest = Path.Combine(Stage.App, "desktop", "latest.txt");
+            File.WriteAllText(latest, Program.Version + "\nSydelio.exe\n");
+            Assert.Equal("Sydelio " + Program.Version + " is up to date.", Answer(DialogResult.OK, () => Updater.CheckNow(f, true)));
             File.WriteAllText(latest, "not a version\n");
             Assert.Contains("couldn't check", Answer(DialogResult.OK, () => Updater.CheckNow(f, true)));
             Stage.Serve(false);

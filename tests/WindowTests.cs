@@ -120,12 +120,9 @@ namespace Sydelio.Tests
                 Assert.EndsWith("\" --background", (string)run.GetValue("Sydelio"));
             Shell.StartsWithWindows = false;
 
-            // Mono lists a form in OpenForms only once it is shown, so here the hidden window's
-            // page doesn't count as the main window's; that it set itself up is what is seen.
-            int before = Microsoft.Web.WebView2.Core.CoreWebView2.Scripts.Count;
             var f = New(background: true);
             f.Show();
-            Stage.Until(() => Microsoft.Web.WebView2.Core.CoreWebView2.Scripts.Count > before);
+            Stage.Until(() => f.Text == "Sydelio · Scan");
             Assert.False(f.Visible);
             f.FromOutside("focus");
             Assert.True(f.Visible);
