@@ -67,7 +67,7 @@ namespace Sydelio.Desktop
         const int HotkeyId = 0x07A0;
 
         // What the page can ask of us. Posted JSON messages are the bridge because the page
-        // is on the network and the WebView2API objects could never be scoped to it.
+        // is on the network and host objects could never be scoped to it.
         const string Bridge =
             "(function(){if(window.TZDesktop)return;var post=function(m){try{window.chrome.webview.postMessage(m);}catch(e){}};\n" +
             "window.TZDesktop={platform:'windows',open:function(u){post({t:'open',url:String(u)});},signIn:function(p){post({t:'signin',provider:p||'google'});},retry:function(){post({t:'retry'});},update:function(){post({t:'update'});}};})();";
@@ -441,7 +441,7 @@ namespace Sydelio.Desktop
 
         static async System.Threading.Tasks.Task<CoreWebView2Environment> CreateEnv()
         {
-            string loader = Path.Combine(Program.LibDir, "runtimes", Sydelio.Desktop.Native.ArchFolder(), "native", "WebView2Loader.dll");
+            string loader = Path.Combine(Program.LibDir, "runtimes", Native.ArchFolder(), "native", "WebView2Loader.dll");
             // The loader is used from the app's own runtimes folder when it is there; otherwise
             // the default lookup is left in place.
             if (File.Exists(loader)) CoreWebView2Environment.SetLoaderDllFolderPath(Path.GetDirectoryName(loader));
