@@ -69,7 +69,7 @@ namespace Sydelio.Desktop
             {
                 try
                 {
-                    if (Single.Running()) Single.Send("quit"); // replace a copy running from elsewhere
+                    if (SingleInstance.Running()) SingleInstance.Send("quit"); // replace a copy running from elsewhere
                     string installed = Installer.Install(ExePath);
                     // Started directly, not through the shell. The installed copy gets
                     // --first-run.
@@ -95,13 +95,13 @@ namespace Sydelio.Desktop
             bool created;
             // The mutex is owned from creation. created is false when another copy already holds
             // it.
-            single = new Mutex(true, Single.MutexName, out created);
+            single = new Mutex(true, SingleInstance.MutexName, out created);
             if (!created)
             {
                 // Already running: hand it the link (or ask it to come forward) and close;
                 // a background start just closes.
                 if (!args.Contains("--background", StringComparer.OrdinalIgnoreCase))
-                    Single.Send(link ?? "focus");
+                    SingleInstance.Send(link ?? "focus");
                 return 0;
             }
 
@@ -130,7 +130,7 @@ namespace Sydelio.Desktop
         private static int Run(string link, bool firstRun, bool background)
         {
             var form = new AppForm(link, firstRun, background);
-            Single.Listen(form);
+            SingleInstance.Listen(form);
             Application.Run(form);
             // Keeps the mutex reachable until the loop returns. Without it, the collector could
             // free it early and a second start would not see this copy running.

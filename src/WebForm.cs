@@ -335,7 +335,7 @@ namespace Sydelio.Desktop
 
             // A running copy is told to quit first so its exe is no longer held when the folder is
             // removed.
-            if (Single.Running()) Single.Send("quit");
+            if (SingleInstance.Running()) SingleInstance.Send("quit");
 
             foreach (string lnk in new[] { StartMenuLink, DesktopLink })
                 try { if (System.IO.File.Exists(lnk)) System.IO.File.Delete(lnk); } catch { }
@@ -751,7 +751,7 @@ namespace Sydelio.Desktop
     }
 
     /// <summary>Stops a second copy and hands links to the one that's open.</summary>
-    internal static class Single
+    internal static class SingleInstance
     {
         private static string Pipe
         {

@@ -75,10 +75,10 @@ namespace Sydelio.Tests
         public void PipeHandsLinesToTheRunningCopy()
         {
             var f = Open();
-            Sydelio.Desktop.Single.Listen(f);
-            Sydelio.Desktop.Single.Send("sydelio://markets");
+            SingleInstance.Listen(f);
+            SingleInstance.Send("sydelio://markets");
             Stage.Until(() => Stage.LastScript().Contains("TZHub.open('markets')"));
-            Sydelio.Desktop.Single.Send("quit");
+            SingleInstance.Send("quit");
             Stage.Until(() => f.IsDisposed);
         }
 
