@@ -681,12 +681,12 @@ namespace Sydelio.Desktop
                 DwmSetWindowAttribute(hwnd, 20 /* DARK_MODE */, ref v, sizeof(int));
                 // caption in the page's own colour, text soft, border a touch lighter —
                 // so it reads as part of the app instead of a separate bar
-                int mix = 722951;        // #07080B
+                int caption = 722951;    // #07080B
                 int txt = 16250357;      // #F5F5F7
                 int line = 2235418;       // #1A1C22
                 // DWM reads each colour as a COLORREF with red in the lowest byte, which is why
                 // the integers don't read like the hex beside them.
-                DwmSetWindowAttribute(hwnd, 35 /* CAPTION_COLOR */, ref mix, sizeof(int));
+                DwmSetWindowAttribute(hwnd, 35 /* CAPTION_COLOR */, ref caption, sizeof(int));
                 DwmSetWindowAttribute(hwnd, 36 /* TEXT_COLOR */, ref txt, sizeof(int));
                 DwmSetWindowAttribute(hwnd, 34 /* BORDER_COLOR */, ref line, sizeof(int));
             }
