@@ -173,19 +173,20 @@ namespace Sydelio.Desktop
     /// <summary>Context menus in the app's dark colours, for the main and tray menus.</summary>
     internal static class DarkMenu
     {
+        private static readonly Color Ink = Color.FromArgb(7, 8, 11);
+
         public static ContextMenuStrip Make()
         {
             return new ContextMenuStrip
             {
                 Renderer = new ToolStripProfessionalRenderer(new Colors()),
-                BackColor = Color.FromArgb(7, 8, 11),
+                BackColor = Ink,
                 ForeColor = Color.FromArgb(245, 245, 247)
             };
         }
 
         private class Colors : ProfessionalColorTable
         {
-            private static readonly Color Ink = Color.FromArgb(7, 8, 11);
             private static readonly Color Lit = Color.FromArgb(38, 40, 48);
             private static readonly Color Line = Color.FromArgb(26, 28, 34);
             // The check glyph is dark, so it sits on the app's lime to be seen.
